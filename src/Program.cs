@@ -97,7 +97,7 @@ namespace MonoScriptor
                             command = command.ToUpper().Replace("OPENCHANNEL", "");
                             string[] elements = command.Split(new char[] { ' ' }, StringSplitOptions.RemoveEmptyEntries);
                             // The four-element form uses the one key in element 1 for AUT, MAC and
-                            // KEK alike. Only the literal "-div:true" turns diversification on;
+                            // KEK alike. "-div:true", in any case, turns diversification on;
                             // any other text turns it off.
                             if(elements.Length.Equals(4))
                             {
@@ -111,7 +111,7 @@ namespace MonoScriptor
                                 // The key set is attached to the card before the channel is
                                 // opened, so the open uses these keys.
                                 card.Keys = keys;
-                                response = card.OpenSecureChannel(level, elements[2] == "-div:true");
+                                response = card.OpenSecureChannel(level, elements[2] == "-DIV:TRUE");
                             }
                             else if (elements.Length.Equals(6))
                             {
@@ -121,7 +121,7 @@ namespace MonoScriptor
                                 keys.KeyVersion = Byte.Parse(elements[0]);
                                 byte level = Byte.Parse(elements[5]);
                                 card.Keys = keys;
-                                response = card.OpenSecureChannel(level, elements[4] == "-div:true");
+                                response = card.OpenSecureChannel(level, elements[4] == "-DIV:TRUE");
                             }
                             else if (elements.Length.Equals(0))
                             {
@@ -151,7 +151,7 @@ namespace MonoScriptor
                                 keys.MacKey = Common.Util.HexToBin(elements[1]);
                                 keys.KekKey = Common.Util.HexToBin(elements[1]);
                                 keys.KeyVersion = Byte.Parse(elements[0]);
-                                response = card.PutKey(keys, elements[2] == "-div:true");
+                                response = card.PutKey(keys, elements[2] == "-DIV:TRUE");
                             }
                             else if (elements.Length.Equals(5))
                             {
@@ -159,7 +159,7 @@ namespace MonoScriptor
                                 keys.MacKey = Common.Util.HexToBin(elements[2]);
                                 keys.KekKey = Common.Util.HexToBin(elements[3]);
                                 keys.KeyVersion = Byte.Parse(elements[0]);
-                                response = card.PutKey(keys, elements[4] == "-div:true");
+                                response = card.PutKey(keys, elements[4] == "-DIV:TRUE");
                             }
                             else
                             {
