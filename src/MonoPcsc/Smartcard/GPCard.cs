@@ -15,7 +15,7 @@ namespace MonoPcsc.Smartcard
         private byte level;
         private byte[] sessionEncKey, sessionMacKey, kekKey, chainingValue, diversificationData;
 
-        public Common.Log CardLog;
+        public Log CardLog;
 
         /// <summary>
         /// The static keys for the next OpenSecureChannel.

@@ -41,11 +41,12 @@ namespace MonoPcsc.Smartcard
                 ZipArchiveEntry entry = zip.Entries.FirstOrDefault(e => e.FullName.EndsWith("javacard/" + component + ".cap"));
                 if (entry != null)
                 {
-                    MemoryStream content = new MemoryStream();
-                    entry.Open().CopyTo(content);
-                    loadFileData += Util.BinToHex(content.ToArray());
-                    header = component == "Header" ? content.ToArray() : header;
-                    applet = component == "Applet" ? content.ToArray() : applet;
+                    MemoryStream stream = new MemoryStream();
+                    entry.Open().CopyTo(stream);
+                    byte[] content = stream.ToArray();
+                    loadFileData += Util.BinToHex(content);
+                    header = component == "Header" ? content : header;
+                    applet = component == "Applet" ? content : applet;
                 }
             }
             if (header == null)
