@@ -159,16 +159,20 @@ namespace VirtualCard
         static byte[] Install(byte p1, byte[] data)
         {
             string package = Convert.ToHexString(data[1..(1 + data[0])]);
-            if (p1 == 0x02 && !packages.ContainsKey(package))
+            if (p1 == 0x02)
             {
+                if (packages.ContainsKey(package))
+                {
+                    return Status(0x6985);
+                }
                 loadingPackage = package;
                 loadData = new List<byte>();
                 nextBlock = 0;
                 return Status(0x9000);
             }
-            if (p1 == 0x02 || !packages.TryGetValue(package, out List<string> instances))
+            if (!packages.TryGetValue(package, out List<string> instances))
             {
-                return Status(p1 == 0x02 ? 0x6985 : 0x6A88);
+                return Status(0x6A88);
             }
             int instance = 2 + data[0] + data[1 + data[0]];
             instances.Add(Convert.ToHexString(data[(instance + 1)..(instance + 1 + data[instance])]));
