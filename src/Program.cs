@@ -176,8 +176,7 @@ namespace MonoScriptor
                             // the command line.
                             if (!loadfile.ReadCapFile())
                             {
-                                Console.WriteLine("Error loading file");
-                                break;
+                                throw new Exception("Error loading file");
                             }
                             loadfile.GenerateLoadCommands("");
                             // A delete command (INS E4) for the package AID is sent first, so a
@@ -189,6 +188,10 @@ namespace MonoScriptor
                                 // The new instance is selected only when the install reports
                                 // success.
                                 response = card.SelectAID(loadfile.InstanceAID);
+                            }
+                            else
+                            {
+                                response = "Error installing applet";
                             }
                         }
                         else if (command.ToUpper().Equals("RESET") || command.ToUpper().Equals("RST"))

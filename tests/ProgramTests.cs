@@ -82,10 +82,10 @@ namespace MonoScriptor.Tests
                     entry.Write(Convert.FromHexString(component[6..]));
                 }
             }
-            Assert.Equal(["<6982", "<9000", "<9000", "<9000", "<9000", "<9000"],
+            Assert.Equal(["<Error installing applet", "<9000", "<9000", "<9000", "<9000", "<9000"],
                 Replies("loadapplet", "openchannel", "loadapplet", "openchannel", "loadapplet", "00A4040008A000000062030101"));
             File.Delete("HSM.cap");
-            Assert.Equal(["Error loading file"], Replies("loadapplet", "00A4040008A000000062030101"));
+            Assert.Equal(["Error loading file", "<9000"], Replies("loadapplet", "00A4040008A000000062030101"));
         }
 
         [Fact]
