@@ -31,16 +31,16 @@ namespace MonoScriptor
                 }
 
                 MonoPcsc.Smartcard.GPCard card;
-                int r;
+                int cardHandle;
                 // The one- and two-argument cases connect the same way. Only the two-argument case
                 // also reads commands from the script.
                 if (args.Length.Equals(2))
                 {
-                    r = MonoPcsc.Smart.Connect(args[0]);
+                    cardHandle = MonoPcsc.Smart.Connect(args[0]);
                 }
                 else if (args.Length.Equals(1))
                 {
-                    r = MonoPcsc.Smart.Connect(args[0]);
+                    cardHandle = MonoPcsc.Smart.Connect(args[0]);
                 }
                 else if (CardSettings.Default.ReaderName.Equals(""))
                 {
@@ -55,16 +55,16 @@ namespace MonoScriptor
                     // program ends.
                     int idx = Int32.Parse(Console.ReadLine());
 
-                    r = MonoPcsc.Smart.Connect(readers[idx]);
+                    cardHandle = MonoPcsc.Smart.Connect(readers[idx]);
                 }
                 else
                 {
-                    r = MonoPcsc.Smart.Connect(CardSettings.Default.ReaderName);
+                    cardHandle = MonoPcsc.Smart.Connect(CardSettings.Default.ReaderName);
                 }
 
                 // The relaxed filter is handed to the card object here, so every later command
                 // goes through the same status-word handling.
-                card = new MonoPcsc.Smartcard.GPCard(r,
+                card = new MonoPcsc.Smartcard.GPCard(cardHandle,
                         new MonoPcsc.Smartcard.StatusWord.RelaxedStatusWordFilter());
 
                 // Every exchange on this card goes to log.txt in the working directory from here
